@@ -30,6 +30,16 @@ namespace ij_monitoring_server_network_manager.Tests
         }
 
         [Fact]
+        public void 出荷時の設定ファイルを読み込める()
+        {
+            EnvFile envFile = new EnvFile();
+
+            Assert.True(envFile.ReadFile());
+            Assert.Equal("sqlite", envFile.DatabaseEngine);
+            Assert.Equal("3000", envFile.PortNumber);
+        }
+
+        [Fact]
         public void 保存した設定を読み込むと同じ値になる()
         {
             EnvFile saved = new EnvFile
