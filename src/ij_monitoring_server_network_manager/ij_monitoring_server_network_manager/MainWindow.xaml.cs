@@ -16,6 +16,7 @@ namespace ij_monitoring_server_network_manager
         private System.Windows.Threading.DispatcherTimer _timer;
         private EnvFile _envFile;
         private bool _isInialized;
+        private bool _isInstallTried;
         private string _serverFileName = "ij_monitoring_server_network.exe";
         private string _serviceName = "ij_monitoring_network_server";
 
@@ -25,7 +26,8 @@ namespace ij_monitoring_server_network_manager
 
             _isInialized = true;
 
-            LoadEnvFile();
+            // 設定ファイルを読み込めずに閉じた場合は、状態確認とタイマーを始めない
+            if (!LoadEnvFile()) { return; }
 
             if (IsServiceRunning())
             {
@@ -383,7 +385,10 @@ namespace ij_monitoring_server_network_manager
         {
             if (!IsServiceInstalled())
             {
-                if (!InstallService())
+                // インストールは一度だけ試みる（失敗してもタイマーから繰り返さない）
+                if (_isInstallTried) { return false; }
+                _isInstallTried = true;
+                if (!InstallService() || !IsServiceInstalled())
                 {
                     return false;
                 }
@@ -393,7 +398,7 @@ namespace ij_monitoring_server_network_manager
             return svc.Status == ServiceControllerStatus.Running;
         }
 
-        private void LoadEnvFile()
+        private bool LoadEnvFile()
         {
             _envFile = new EnvFile();
             if (_envFile.ReadFile())
@@ -412,12 +417,14 @@ namespace ij_monitoring_server_network_manager
                 DatabaseNameTextBox.Text = _envFile.DatabaseName;
                 DatabaseUserNameTextBox.Text = _envFile.DatabaseUserName;
                 DatabasePasswordPasswordBox.Password = _envFile.DatabasePassword;
+                return true;
             }
             else
             {
                 // 設定ファイルの読み込みに失敗した場合の処理
                 MessageBox.Show("設定ファイルの読み込みに失敗しました。", "IJモニタリングサーバー（ネットワーク）", MessageBoxButton.OK, MessageBoxImage.Error);
                 this.Close();
+                return false;
             }
         }
         private bool SaveEnvFile()
@@ -441,6 +448,8 @@ namespace ij_monitoring_server_network_manager
                 MessageBox.Show("使用ポート番号を入力してください。", "IJモニタリングサーバー（ネットワーク）", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }
+            // SQLite の場合、DB の入力欄は使わないので確認しない
+            if (DatabaseEngineComboBox.SelectedIndex == 0) { return true; }
             if (string.IsNullOrEmpty(HostNameTextBox.Text))
             {
                 MessageBox.Show("DBホスト名を入力してください。", "IJモニタリングサーバー（ネットワーク）", MessageBoxButton.OK, MessageBoxImage.Warning);
