@@ -15,7 +15,7 @@ namespace ij_monitoring_server_network_manager
     {
         private System.Windows.Threading.DispatcherTimer _timer;
         private EnvFile _envFile;
-        private bool _isInialized;
+        private bool _isInitialized;
         private bool _isInstallTried;
         private string _serverFileName = "ij_monitoring_server_network.exe";
         private string _serviceName = "ij_monitoring_network_server";
@@ -24,7 +24,7 @@ namespace ij_monitoring_server_network_manager
         {
             InitializeComponent();
 
-            _isInialized = true;
+            _isInitialized = true;
 
             // 設定ファイルを読み込めずに閉じた場合は、状態確認とタイマーを始めない
             if (!LoadEnvFile()) { return; }
@@ -77,7 +77,7 @@ namespace ij_monitoring_server_network_manager
 
         private void DatabaseEngineComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            if(!_isInialized) { return; }
+            if(!_isInitialized) { return; }
 
             if (DatabaseEngineComboBox.SelectedIndex == 0)
             {
