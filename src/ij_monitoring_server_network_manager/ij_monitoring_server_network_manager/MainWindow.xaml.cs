@@ -129,7 +129,6 @@ namespace ij_monitoring_server_network_manager
             // サーバーの開始
             //--------------------------------------------------
 
-            bool ret = true;
             ApplyButton.IsEnabled = false;
             StartButton.IsEnabled = false;
             StopButton.IsEnabled = false;
@@ -304,7 +303,7 @@ namespace ij_monitoring_server_network_manager
                 return false;
             }
 
-            return ret;
+            return true;
         }
 
         private bool StopServer()
